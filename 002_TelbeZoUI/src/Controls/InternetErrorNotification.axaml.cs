@@ -1,0 +1,85 @@
+/*
+ * Builds a notice whose content is a two-column grid. A dark rounded border spans both columns
+ * behind a LoadCircle in the first column and a localized text in the second. The control starts
+ * fully transparent and fades in over 250 ms.
+ */
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using TelbeZo.Core;
+using System;
+using ThreadPriority = Avalonia.Threading.DispatcherPriority;
+
+namespace TelbeZo.UI.Controls;
+
+public class InternetErrorNotification : UserControl
+{
+
+    public InternetErrorNotification ()
+    {
+        Opacity = 0;
+        Transitions = new()
+        {
+            new DoubleTransition()
+            {
+                Property = OpacityProperty,
+                Duration = TimeSpan.FromMilliseconds(250),
+
+            }
+        };
+        // Posted to the UI thread so the change to 1 happens after the constructor returns, which
+        // gives the opacity transition above a change from 0 to animate.
+        Dispatcher.UIThread.Post(() => Opacity = 1, ThreadPriority.Normal);
+
+        Border Border = new ()
+        {
+            Background = Colors.DarkDarkGray,
+            CornerRadius = new CornerRadius(4),
+        };
+
+        TextBlock TextBlock = new ()
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Foreground = Colors.WhiteText,
+            FontSize = 14,
+            FontWeight = FontWeight.SemiBold,
+            Margin = new Thickness(0, 0, 30, 0),
+        };
+
+        LocaleBind.Bind(TextBlock, TextBlock.TextProperty, Localized.General.NoInternet);
+
+        // Border is listed first so it is drawn beneath the circle and text. Neither it nor the
+        // LoadCircle is given a column, so both sit in column 0.
+        Grid Grid = new Grid
+        {
+            ColumnDefinitions = new()
+            {
+                new ColumnDefinition(1, GridUnitType.Auto),
+                new ColumnDefinition(1, GridUnitType.Auto),
+            },
+            Children =
+            {
+                Border,
+                new LoadCircle(
+                    Colors.From(0x66, 0xFF),
+                    Colors.From(0x72, 0xA8, 0x47, 0xFF)
+                )
+                {
+                    Margin = new Thickness(30, 0, 15, 0),
+                },
+                TextBlock,
+            },
+        };
+
+        Grid.SetColumn(TextBlock, 1);
+
+        Grid.SetColumnSpan(Border, 2);
+
+        Content = Grid;
+    }
+
+}
