@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using TelbeZo.Core.Inter;
-
 namespace TelbeZo.Core;
 
 public static class Helpers

@@ -34,9 +34,10 @@ internal class Program
 
 
         Service = SyncService.Create(result.SessionId, result.UserId, new DatabaseStorage(result.Username), CancellationToken.None).Result;
+        Service.OnPathError += path => LogErr(Localized.Sync.InvalidPathChars.With(path));
 
         SetupBaseDirIfNeeded(Service.Mapping);
-        Service.Start(reset: false);
+        Service.Start(background: false);
         StartConsoleReader();
     }
 

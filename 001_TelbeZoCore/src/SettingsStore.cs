@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System.Collections.Immutable;
 using System.Reflection;
+using TelbeZo.Core.Configuration;
 
 namespace TelbeZo.Core;
 

@@ -257,6 +257,7 @@ namespace TelbeZo.Core
                         Directory.CreateDirectory(Path.GetDirectoryName(localPath));
                         using (var writer = File.OpenWrite(localPath))
                         {
+                            writer.SetLength(offset);
                             writer.Seek(offset, SeekOrigin.Begin);
                             err = await CopyToAsync(data.Result.Value.Item1, writer, state, sfile, token).ConfigureAwait(false);
                         }
@@ -286,11 +287,11 @@ namespace TelbeZo.Core
                 }
 
                 Info[file.Id] = i = new LocalFileInfo(file.Id, file.JpegPath, file.Files.Eps?.FileName, file.Files.Mov?.FileName, file.Modification, file.AddId, DateTimeOffset.Now);
-                if (file.Files.Mov != null && localPath.EndsWith(".mov") && SettingsStore.Settings.MapMovToMp4 == MovRemap.Existing)
+                if (file.Files.Mov != null && localPath.EndsWith(".mov") && SettingsStore.Settings.MapMovToMp4 == MovRemap.OnlyExisting)
                 {
                     var dir = Path.GetDirectoryName(localPath);
                     var mov = Path.Combine(dir, Path.GetFileNameWithoutExtension(file.Files.Mov.FileName[1..]) + ".mp4");
-                    var movd = Path.Combine(dir, file.Files.Mov.FileName[1..]);
+                    var movd = Path.Combine(dir, Path.GetFileName(file.Files.Mov.FileName));
 
                     if (AreFilesEqual(movd, mov))
                     {

@@ -17,7 +17,7 @@ public static class TreeItem
         }
 
         var firstItem = sorted.First();
-        return firstItem.Root ?? firstItem;
+        return (DirectoryTreeItem)(firstItem.Root ?? firstItem);
     }
 
     internal static DirectoryTreeItem? FindParent(MDirectory item, IReadOnlyCollection<DirectoryTreeItem> descOrderedItems) 
