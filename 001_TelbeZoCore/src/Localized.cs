@@ -58,6 +58,10 @@ public static class Login
     public static readonly LocalizedString Waiting = new("Login.Waiting");
     public static readonly LocalizedString WrongLoginPassword = new("Login.WrongLoginPassword");
     public static readonly LocalizedString SidExpired = new("Login.SidExpired");
+    public static readonly LocalizedString WindowTitle = new("Login.WindowTitle");
+    public static readonly LocalizedString SignIn = new("Login.SignIn");
+    public static readonly LocalizedString SignInWith = new("Login.SignInWith");
+    public static readonly LocalizedString EmptyField = new("Login.EmptyField");
 }
 
 public static class Sync
@@ -80,6 +84,9 @@ public static class Sync
 public static class Dir
 {
     public static readonly LocalizedString CouldNotCreate = new("Dir.CouldNotCreate");
+    public static readonly LocalizedString LocalRoot = new("Dir.LocalRoot");
+    public static readonly LocalizedString Apply = new("Dir.Apply");
+    public static readonly LocalizedString FilesSize = new("Dir.FilesSize");
 }
 
 public static class FileSize
@@ -95,6 +102,14 @@ public static class Menu
 {
     public static readonly LocalizedString Open = new("Menu.Open");
     public static readonly LocalizedString Close = new("Menu.Close");
+    public static readonly LocalizedString Title = new("Menu.Title");
+    public static readonly LocalizedString Settings = new("Menu.Settings");
+    public static readonly LocalizedString About = new("Menu.About");
+    public static readonly LocalizedString SwitchAccount = new("Menu.SwitchAccount");
+    public static readonly LocalizedString Prices = new("Menu.Prices");
+    public static readonly LocalizedString FAQ = new("Menu.FAQ");
+    public static readonly LocalizedString Support = new("Menu.Support");
+    public static readonly LocalizedString TelegramChat = new("Menu.TelegramChat");
 }
 
 public static class Settings

@@ -48,18 +48,18 @@ public class MPButton : ClickableControl {
 
         Background = Colors.Accent;
 
-        PointerEnter += (_, _) => {
+        PointerEntered += (_, _) => {
             if (IsEnabled)
                 Border.Background = HoverBackground;
         };
-        PointerLeave += (_, _) => {
+        PointerExited += (_, _) => {
             if (IsEnabled)
                 Border.Background = Background;
         };
 
         // The observable reports the current value on subscribe, so the starting colours are
         // applied here as well as on every later change.
-        GetObservable(InputElement.IsEnabledProperty).Subscribe(v => {
+        this.GetObservable(InputElement.IsEnabledProperty).Subscribe(v => {
             Border.Background = v ? Background : HoverBackground;
             TextBlock.Foreground = v ? Colors.White : Colors.GrayButton;
         });

@@ -62,8 +62,8 @@ public class SwitchControl : ClickableControl
         };
 
         BIsEnabled.Changed += (_, _) => UpdateLayout();
-        GetObservable(WidthProperty).Subscribe(_ => UpdateLayout());
-        GetObservable(HeightProperty).Subscribe(_ => UpdateLayout());
+        this.GetObservable(WidthProperty).Subscribe(_ => UpdateLayout());
+        this.GetObservable(HeightProperty).Subscribe(_ => UpdateLayout());
         MainColor = Colors.Accent;
         SecondaryColor = Colors.GrayButton;
 
@@ -78,8 +78,8 @@ public class SwitchControl : ClickableControl
         // Setting IsEnabled to true fires the recorder above and overwrites prevenabled, so the
         // old value is saved and put back. A disabled switch thus looks enabled while hovered and
         // returns to disabled on leave.
-        PointerEnter += (_, _) => { if (Unenablable) { var t = prevenabled; IsEnabled = true; prevenabled = t; } };
-        PointerLeave += (_, _) => { if (Unenablable) { IsEnabled = prevenabled; } };
+        PointerEntered += (_, _) => { if (Unenablable) { var t = prevenabled; IsEnabled = true; prevenabled = t; } };
+        PointerExited += (_, _) => { if (Unenablable) { IsEnabled = prevenabled; } };
     }
 
     private void UpdateLayout()

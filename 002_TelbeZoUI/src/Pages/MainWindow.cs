@@ -38,7 +38,7 @@ public class MainWindow : Window
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) this.SystemDecorations = SystemDecorations.BorderOnly;
         else
         {
-            this.ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
+            this.ExtendClientAreaChromeHints = Avalonia.Platform.ExtendClientAreaChromeHints.NoChrome;
             this.ExtendClientAreaToDecorationsHint = true;
         }
         Workarounds.FixStartupLocation(this);
@@ -182,7 +182,7 @@ public class MainWindow : Window
         CurrentDialogWindow = null;
     }
 
-    public void ShowNotification(IControl control) => NotificationContainer.Child = control;
+    public void ShowNotification(Control control) => NotificationContainer.Child = control;
 
     private void OpenSupport()
     {
@@ -226,7 +226,7 @@ public class MainWindow : Window
             ZIndex = 99999;
             Background = Colors.AlmostTransparentWhite;
             Cursor = new(cursor);
-            PointerPressed += (_, e) => impl?.BeginResizeDrag(edge, e);
+            PointerPressed += (_, e) => (VisualRoot as Window)?.BeginResizeDrag(edge, e);
             SetValue(Grid.RowProperty, row);
             SetValue(Grid.ColumnProperty, col);
         }

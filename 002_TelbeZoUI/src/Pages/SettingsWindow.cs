@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TelbeZo.Core;
 using TelbeZo.Core.Localized;
 using TelbeZo.UI.Controls;
@@ -86,7 +87,7 @@ namespace TelbeZo.UI.Pages
             {
                 var setting = settings[i];
 
-                grid.Children.Add(setting.Control.WithRowColumn(i, 1));
+                grid.Children.Add(((Control)setting.Control).WithRowColumn(i, 1));
                 grid.Children.Add(
                     CreateText(setting.Text)
                         .With(x => x.VerticalAlignment = VerticalAlignment.Center)
@@ -150,7 +151,7 @@ namespace TelbeZo.UI.Pages
             Child = control,
         };
 
-        private interface ISettingControl : IControl
+        private interface ISettingControl
         {
             void Revert();
         }
@@ -230,7 +231,7 @@ namespace TelbeZo.UI.Pages
                     Foreground = Colors.From(148),
                     BorderThickness = new(0),
                     Padding = new(2, 0),
-                    Items = Translations.Select(_ =>
+                    ItemsSource = Translations.Select(_ =>
                     {
                         return new ComboBoxItem();
                     }).ToArray()
@@ -264,7 +265,7 @@ namespace TelbeZo.UI.Pages
 
                 control.TemplateApplied += (_, _) =>
                 {
-                    var presenter = (Control)control.VisualChildren[0];
+                    var presenter = (Control)control.GetVisualChildren().First();
 
                     foreach (var button in MainTheme.FindChildren<ToggleButton>(presenter))
                         MainTheme.AddStyle<ToggleButton>(button.Styles, ("ThemeControlHighBrush", Colors.Transparent));

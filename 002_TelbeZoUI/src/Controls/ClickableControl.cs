@@ -1,0 +1,33 @@
+/*
+ * A control that raises OnClick when the left button is pressed and released over it.
+ */
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+
+namespace TelbeZo.UI.Controls;
+
+public class ClickableControl : UserControl
+{
+    public event Action OnClick = delegate { };
+
+    private bool Pressed;
+
+    public ClickableControl()
+    {
+        Cursor = new Cursor(StandardCursorType.Hand);
+
+        PointerPressed += (_, e) =>
+        {
+            Pressed = e.GetCurrentPoint(this).Properties.IsLeftButtonPressed;
+            e.Handled |= Pressed;
+        };
+        PointerReleased += (_, e) =>
+        {
+            if (Pressed && e.InitialPressMouseButton == MouseButton.Left && new Rect(Bounds.Size).Contains(e.GetPosition(this)))
+                OnClick();
+            Pressed = false;
+        };
+    }
+}
