@@ -74,6 +74,7 @@ public static class SettingsStore
         }
 
         settings.OnUpdate += Save;
+        settings.BLanguage.Changed += (_, locale) => LocalizedString.SetLocale(locale ?? LocalizedString.Locale);
 
         return settings;
     }

@@ -88,7 +88,6 @@ public class App : Application
                 LocalizedString.SetLocale(lang);
             else
                 SettingsStore.Settings.Language = LocalizedString.Locale;
-            SettingsStore.Settings.BLanguage.Changed += (_, locale) => LocalizedString.SetLocale(locale ?? LocalizedString.Locale);
 
             MainTheme.Apply(Resources, Styles);
 

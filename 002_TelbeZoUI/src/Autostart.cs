@@ -19,7 +19,7 @@ public static class Autostart
     {
         if (!enabled)
         {
-            File.Delete(EntryPath);
+            if (IsEnabled) File.Delete(EntryPath);
             return;
         }
 

@@ -26,7 +26,7 @@ public static class TestEnvironment
     internal static void SetProfile() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
 
     /// <summary>
-    /// The server's address; users alice, bob, carol and dave sign in as NAME@example.com, and the
+    /// The server's address; users alice, bob, carol, dave, erin and frank sign in as NAME@example.com, and the
     /// Google link signs in alice.
     /// </summary>
     public static string ServerUrl => Server.Value;
@@ -45,6 +45,7 @@ public static class TestEnvironment
 
     public static LoginResult SignIn(string user)
     {
+        _ = ServerUrl;
         var result = new Api().AuthenticateAsync(user + "@example.com", Password, CancellationToken.None, "#compatibility", "#compatibility").Result;
         Assert.True(result.Success);
         return result.Result;
@@ -57,7 +58,7 @@ public static class TestEnvironment
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        string[] users = ["alice", "bob", "carol", "dave"];
+        string[] users = ["alice", "bob", "carol", "dave", "erin", "frank"];
         foreach (var user in users) Directory.CreateDirectory(Path.Combine(Data, user));
 
         StubServer.StubServer.Start(["--port", port.ToString(), "--data", Data, "--external", "Google:alice",

@@ -87,6 +87,7 @@ public class LoginWindow : Window
         var link = await Api.GetExternalAuthLink(type, CancellationToken.None);
         if (!link) return link.Error;
 
+        Logger.Log(Localized.Console.ExternalLink.With(link.Result.Item1), true);
         try
         {
             Process.Start(new ProcessStartInfo(link.Result.Item1) { UseShellExecute = true });
