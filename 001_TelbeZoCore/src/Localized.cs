@@ -79,6 +79,18 @@ public static class Sync
     public static readonly LocalizedString ServiceStopped = new("Sync.ServiceStopped");
     public static readonly LocalizedString SyncStarted = new("Sync.SyncStarted");
     public static readonly LocalizedString SyncEnded = new("Sync.SyncEnded");
+    public static readonly LocalizedString StatusChecking = new("Sync.StatusChecking");
+    public static readonly LocalizedString StatusFound = new("Sync.StatusFound");
+    public static readonly LocalizedString StatusProgress = new("Sync.StatusProgress");
+    public static readonly LocalizedString StatusEnded = new("Sync.StatusEnded");
+    public static readonly LocalizedString StatusFailed = new("Sync.StatusFailed");
+    public static readonly LocalizedString StatusStopped = new("Sync.StatusStopped");
+    public static readonly LocalizedString StatusPaused = new("Sync.StatusPaused");
+    public static readonly LocalizedString StatusResumed = new("Sync.StatusResumed");
+    public static readonly LocalizedString SyncNow = new("Sync.SyncNow");
+    public static readonly LocalizedString Stop = new("Sync.Stop");
+    public static readonly LocalizedString Pause = new("Sync.Pause");
+    public static readonly LocalizedString Resume = new("Sync.Resume");
 }
 
 public static class Dir
@@ -87,6 +99,7 @@ public static class Dir
     public static readonly LocalizedString LocalRoot = new("Dir.LocalRoot");
     public static readonly LocalizedString Apply = new("Dir.Apply");
     public static readonly LocalizedString FilesSize = new("Dir.FilesSize");
+    public static readonly LocalizedString NewDirectory = new("Dir.NewDirectory");
 }
 
 public static class FileSize

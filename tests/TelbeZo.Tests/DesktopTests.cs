@@ -15,13 +15,14 @@ namespace TelbeZo.Tests;
 
 public class DesktopTests
 {
-    private static async Task<(MainWindow, SyncService)> OpenMainWindow(string user)
+    internal static async Task<(MainWindow, SyncService)> OpenMainWindow(string user)
     {
         var login = TestEnvironment.SignIn(user);
         var service = await SyncService.Create(login.SessionId, login.UserId, new DatabaseStorage(user), default);
         var window = new MainWindow(service, (await service.GetDirectories(default)).Result);
         window.Show();
-        Dispatcher.UIThread.RunJobs();
+        // The window starts the service's loop shortly after it opens; passes then run on it.
+        await WaitFor(() => service.IsServiceWorking);
         return (window, service);
     }
 

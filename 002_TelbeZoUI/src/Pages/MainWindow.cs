@@ -182,7 +182,7 @@ public class MainWindow : Window
         CurrentDialogWindow = null;
     }
 
-    public void ShowNotification(Control control) => NotificationContainer.Child = control;
+    public void ShowNotification(Control? control) => NotificationContainer.Child = control;
 
     private void OpenSupport()
     {
