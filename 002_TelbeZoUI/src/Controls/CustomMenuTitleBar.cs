@@ -4,10 +4,8 @@
  * buttons. Menu.NativeMenu holds the same items for the platform's own menu.
  */
 using System;
-using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using Avalonia.Media;
 using TelbeZo.Core;
 
 namespace TelbeZo.UI.Controls;
@@ -62,6 +60,7 @@ public class CustomMenuTitleBar : UserControl
             Background = Colors.Transparent,
             HoverBackground = Colors.MenuItemBackground,
         };
+        // A key that no language file holds shows as itself, so a glyph needs no translation.
         button.Text = new LocalizedString(text);
         button.OnClick += () => { if (VisualRoot is Window window) action(window); };
         return button;

@@ -10,7 +10,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using TelbeZo.Core;
 using TelbeZo.UI.Controls;
 
@@ -152,6 +151,7 @@ public class LoginWindow : Window
     private static MPButton Button(LocalizedString text, params object[] parameters)
     {
         var button = new MPButton { Height = 30, FontSize = 13, Margin = new(0, 5), Background = Colors.MenuItemBackground, HoverBackground = Colors.From(113, 168, 79) };
+        // A formatted text is passed as a key that no language file holds, so it shows as itself.
         button.Text = parameters.Length == 0 ? text : new LocalizedString(text.With(parameters));
         return button;
     }
