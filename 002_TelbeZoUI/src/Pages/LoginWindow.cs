@@ -135,10 +135,10 @@ public class LoginWindow : Window
     private void ShowError(OperationError error)
     {
         Form.IsVisible = Form.IsEnabled = true;
-        if (error is HttpOperationError { StatusCode: HttpStatusCode.OK, ErrorCode: not HttpErrorCode.SidExpired })
-            Status.Bind(TextBlock.TextProperty, Localized.Login.WrongLoginPassword);
-        else if (error is HttpOperationError { ErrorCode: HttpErrorCode.SidExpired })
+        if (error is HttpOperationError { ErrorCode: HttpErrorCode.SidExpired })
             Status.Bind(TextBlock.TextProperty, Localized.Login.SidExpired);
+        else if (error is HttpOperationError { StatusCode: HttpStatusCode.OK })
+            Status.Bind(TextBlock.TextProperty, Localized.Login.WrongLoginPassword);
         else if (error is LocalizedOperationError localized)
             Status.Bind(TextBlock.TextProperty, localized.LocalizedMessage);
         else
