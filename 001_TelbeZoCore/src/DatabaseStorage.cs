@@ -39,6 +39,12 @@ public class DatabaseStorage : IStorage, IDisposable
   private readonly string FileName;
   private readonly SQLiteConnection Connection;
 
+  /// <summary>
+  /// The formats of one item are downloaded at once and each records the item, so the count and
+  /// the insert of UpdateOrInsert run one writer at a time; otherwise both may insert.
+  /// </summary>
+  private readonly SemaphoreSlim WriteLock = new(1, 1);
+
   public DatabaseStorage(string username)
   {
     // The name is lowercased, so usernames that differ only in case share one database file.
@@ -127,6 +133,19 @@ public class DatabaseStorage : IStorage, IDisposable
   }
 
   private async Task UpdateOrInsert(string table, string column, string value, CancellationToken token, params (string, object?)[] values)
+  {
+    await WriteLock.WaitAsync(token).ConfigureAwait(false);
+    try
+    {
+      await UpdateOrInsertUnlocked(table, column, value, token, values).ConfigureAwait(false);
+    }
+    finally
+    {
+      WriteLock.Release();
+    }
+  }
+
+  private async Task UpdateOrInsertUnlocked(string table, string column, string value, CancellationToken token, params (string, object?)[] values)
   {
     await ReconnectIfNeeded(token).ConfigureAwait(false);
 
