@@ -265,7 +265,7 @@ namespace TelbeZo.Core
 
                         break;
                     }
-                    catch (Exception e) when (j != 2)
+                    catch (Exception e) when (j != 2 && !token.IsCancellationRequested)
                     {
                         Logger.Log($"({j + 1}/3) Got an error, trying to redownload {sfile.FileName}{Environment.NewLine}{e}", true, true);
                     }
@@ -327,7 +327,7 @@ namespace TelbeZo.Core
             var buffer = new byte[32 * 1024 - 1];
             while (true)
             {
-                if (token.IsCancellationRequested) return null;
+                if (token.IsCancellationRequested) throw new TaskCanceledException();
                 if (IsPaused.Value)
                 {
                     await Task.Delay(100).ConfigureAwait(false);

@@ -3,6 +3,7 @@
  * that need the server: a sync pass through SyncService and the commands on a real service.
  */
 using System.Net;
+using System.Security.Cryptography;
 using TelbeZo.Core;
 using TelbeZo.Core.Commands;
 
@@ -157,6 +158,35 @@ public class ApiTests
         service.Dispose();
         using var again = await SyncService.Create(login.SessionId, login.UserId, new DatabaseStorage("bob"), default);
         Assert.Empty((await Pass(again)).Files);
+    }
+
+    [Fact]
+    public async Task StoppedDownloadIsFetchedAgainByTheNextPass()
+    {
+        var remote = Path.Combine(TestEnvironment.Data, "mona", "big.jpg");
+        using (var file = File.Create(remote))
+        {
+            var chunk = RandomNumberGenerator.GetBytes(1 << 20);
+            for (var i = 0; i < 200; i++) file.Write(chunk);
+        }
+        var login = TestEnvironment.SignIn("mona");
+        var local = Path.Combine(TestEnvironment.NewFolder("stop"), "big.jpg");
+        using var service = await SyncService.Create(login.SessionId, login.UserId, new DatabaseStorage("mona"), default);
+        service.Mapping["/"] = Path.GetDirectoryName(local)!;
+        service.Mapping.SetSyncState("/", true);
+
+        Action<SyncState> stopEarly = state => state.Files[0].Progress.Changed += (_, progress) => { if (progress > 1 << 20) service.StopSync(); };
+        service.OnStartSync += stopEarly;
+        Assert.NotEqual(SyncFileStatus.Success, (await Pass(service)).Files.Single().Status);
+        service.OnStartSync -= stopEarly;
+        Assert.True(new FileInfo(local).Length < new FileInfo(remote).Length);
+
+        Assert.Equal(SyncFileStatus.Success, (await Pass(service)).Files.Single().Status);
+        using (var expected = File.OpenRead(remote))
+        using (var actual = File.OpenRead(local))
+            Assert.Equal(SHA256.HashData(expected), SHA256.HashData(actual));
+        File.Delete(remote);
+        File.Delete(local);
     }
 
     [Fact]

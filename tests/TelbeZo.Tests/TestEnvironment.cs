@@ -26,7 +26,7 @@ public static class TestEnvironment
     internal static void SetProfile() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
 
     /// <summary>
-    /// The server's address; users alice, bob, carol, dave, erin, frank and gina to liam sign in as NAME@example.com, and the
+    /// The server's address; users alice, bob, carol, dave, erin, frank and gina to mona sign in as NAME@example.com, and the
     /// Google link signs in alice.
     /// </summary>
     public static string ServerUrl => Server.Value;
@@ -58,7 +58,7 @@ public static class TestEnvironment
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        string[] users = ["alice", "bob", "carol", "dave", "erin", "frank", "gina", "hank", "ivan", "judy", "kate", "liam"];
+        string[] users = ["alice", "bob", "carol", "dave", "erin", "frank", "gina", "hank", "ivan", "judy", "kate", "liam", "mona"];
         foreach (var user in users) Directory.CreateDirectory(Path.Combine(Data, user));
 
         StubServer.StubServer.Start(["--port", port.ToString(), "--data", Data, "--external", "Google:alice",
