@@ -35,6 +35,13 @@ internal class Program
 
         Service = SyncService.Create(result.SessionId, result.UserId, new DatabaseStorage(result.Username), CancellationToken.None).Result;
         Service.OnPathError += path => LogErr(Localized.Sync.InvalidPathChars.With(path));
+        Service.OnLoginError += () =>
+        {
+            LogErr(Localized.Login.SidExpired);
+            Settings.SessionId = null;
+            Service.Dispose();
+            Environment.Exit(0);
+        };
 
         SetupBaseDirIfNeeded(Service.Mapping);
         Service.Start(background: false);

@@ -1,7 +1,9 @@
 /*
  * The Api against the stand-in server, one test a call that the jobs use, and the console jobs
- * that need the server: a sync pass through SyncService and the commands on a real service.
+ * that need the server: sync passes through SyncService, the commands on a real service and the
+ * console program itself on an expired session.
  */
+using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using TelbeZo.Core;
@@ -233,6 +235,31 @@ public class ApiTests
 
         var missing = Assert.IsType<LocalizedOperationError>(Run("enable /Nope")!.Value.Error);
         Assert.Equal(Localized.Console.FolderNotFound.Key, missing.LocalizedMessage.Key);
+    }
+
+    [Fact]
+    public void ConsoleForgetsAnExpiredSessionAndEnds()
+    {
+        var profile = TestEnvironment.NewFolder("console");
+        var config = Path.Combine(Directory.CreateDirectory(Path.Combine(profile, "TelbeZo")).FullName, "config.cfg");
+        File.WriteAllLines(config, ["Language = en-US", "SessionId = forgotten", "UserId = u-nina", "Username = nina", "ApiUrl = " + TestEnvironment.ServerUrl]);
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "TelbeZo.Core.dll"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            Environment = { ["XDG_CONFIG_HOME"] = profile },
+        };
+
+        using var console = Process.Start(start)!;
+        var output = console.StandardOutput.ReadToEndAsync();
+        // The root folder that the console asks for before its first pass.
+        console.StandardInput.WriteLine(TestEnvironment.NewFolder("console-root"));
+        var exited = console.WaitForExit(30_000);
+        if (!exited) console.Kill();
+        Assert.True(exited);
+        Assert.Equal(0, console.ExitCode);
+        Assert.Contains(Localized.Login.SidExpired.ToString(), output.Result);
+        Assert.DoesNotContain("forgotten", File.ReadAllText(config));
     }
 
     /// <summary>
