@@ -97,12 +97,14 @@ namespace TelbeZo.Core {
             // These lambdas capture waitTime, so events raised inside SyncAsync change the delay
             // this loop uses after the pass.
             OnFilesChecked += (_) => waitTime = CheckInterval;
-            // A success resets the wait to the full interval. A connection-level failure, an
-            // HttpRequestException wrapping a SocketException, retries after 5 seconds. Other
-            // failures keep the previous wait. A TooManyDownloads error inside a successful pass
-            // adds 1800 seconds, so an interval of 300 becomes 2100.
+            // A success resets the wait to the full interval. A connection-level failure, which the
+            // Api reports as a NetworkConnectionOperationError, or an HttpRequestException wrapping
+            // a SocketException, retries after 5 seconds. Other failures keep the previous wait. A
+            // TooManyDownloads error inside a successful pass adds 1800 seconds, so an interval of
+            // 300 becomes 2100.
             OnEndSync += (s) => {
                 if (s.Success) waitTime = CheckInterval;
+                else if (s.Error is NetworkConnectionOperationError) waitTime = 5;
                 else if (s.Error is ExceptionOperationError e) {
                     if (e.Exception is HttpRequestException && e.Exception.InnerException is SocketException) waitTime = 5;
                 }

@@ -109,16 +109,26 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task NoServerIsANetworkError()
+    public async Task NoServerIsANetworkErrorThatTheLoopRetriesAfterFiveSeconds()
     {
+        using var service = await SyncService.Create("sid", "uid", new DatabaseStorage("retry-" + Guid.NewGuid().ToString("N")), default);
+        service.Mapping["/"] = TestEnvironment.NewFolder("retry");
+        service.Mapping.SetSyncState("/", true);
+        var checks = 0;
+        service.OnCheckStarted += () => checks++;
         var url = SettingsStore.Settings.ApiUrl;
         try
         {
             SettingsStore.Settings.ApiUrl = "http://127.0.0.1:1/";
             Assert.IsType<NetworkConnectionOperationError>((await Api.GenerateUniqueKey("sid", default)).Error);
+
+            // The check interval is 5 minutes; a pass without a connection is tried again in 5 seconds.
+            service.Start();
+            Assert.True(SpinWait.SpinUntil(() => checks >= 2, 8000));
         }
         finally
         {
+            service.Stop();
             SettingsStore.Settings.ApiUrl = url;
         }
     }
