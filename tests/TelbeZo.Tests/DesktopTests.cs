@@ -2,9 +2,13 @@
  * The desktop program's jobs through its real windows, headless, against the stand-in server.
  */
 using System.Diagnostics;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TelbeZo.Core;
 using TelbeZo.UI;
 using TelbeZo.UI.Controls;
@@ -171,7 +175,15 @@ public class DesktopTests
             boxes[0].SelectedIndex = boxes[0].Items.Cast<ComboBoxItem>().ToList().FindIndex(x => x.Content!.ToString() == Localized.Lang.GetByLocale(language).ToString());
             boxes[1].SelectedIndex = 2;
             boxes[2].SelectedIndex = 1;
-            foreach (var toggle in Find<SwitchControl>(dialog)) Click(toggle);
+            // A hit test reads the last rendered frame.
+            dialog.CaptureRenderedFrame();
+            foreach (var toggle in Find<SwitchControl>(dialog))
+            {
+                // The middle of a switch takes the click, also the hollow ring of one that is off.
+                var middle = toggle.TranslatePoint(new(toggle.Bounds.Width / 2, toggle.Bounds.Height / 2), dialog)!.Value;
+                Assert.Same(toggle, (dialog.InputHitTest(middle) as Visual)?.FindAncestorOfType<SwitchControl>(true));
+                Click(toggle);
+            }
             Dispatcher.UIThread.RunJobs();
         }
 

@@ -1,6 +1,7 @@
 /*
  * The headless Avalonia application of the desktop tests: the Simple theme and the program's own
- * look, without App's start-up windows. Helpers click controls and wait for the UI thread.
+ * look, without App's start-up windows. It draws with Skia, so a hit test finds only what is
+ * painted. Helpers click controls and wait for the UI thread.
  */
 using System.Diagnostics;
 using Avalonia;
@@ -18,7 +19,7 @@ namespace TelbeZo.Tests;
 public class UiTestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<UiTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+        => AppBuilder.Configure<UiTestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public override void Initialize()
     {

@@ -1,5 +1,6 @@
 /*
- * A control that raises OnClick when the left button is pressed and released over it.
+ * A control that raises OnClick when the left button is pressed and released over it. Its
+ * transparent background makes the whole control take the click, not only its painted pixels.
  */
 using System;
 using Avalonia;
@@ -17,6 +18,7 @@ public class ClickableControl : UserControl
     public ClickableControl()
     {
         Cursor = new Cursor(StandardCursorType.Hand);
+        Background = Colors.Transparent;
 
         PointerPressed += (_, e) =>
         {
