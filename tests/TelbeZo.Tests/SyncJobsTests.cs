@@ -161,10 +161,15 @@ public class SyncJobsTests
         var (window, service, _) = await Open("liam");
         var closed = false;
         window.Closed += (_, _) => closed = true;
+        LoginWindow? login = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<LoginWindow>((x, _) => login = x);
 
         await new HttpClient().PostAsync(TestEnvironment.ServerUrl + "stub/expire", null);
         service.StartSync();
-        await WaitFor(() => closed);
+        await WaitFor(() => closed && login is not null);
         Assert.False(service.IsServiceWorking);
+        Assert.True(login!.IsVisible);
+        Assert.True(Shows(login, Localized.Login.SidExpired));
+        login.Close();
     }
 }
