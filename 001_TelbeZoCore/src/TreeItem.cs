@@ -26,7 +26,7 @@ public static class TreeItem
     private class DirectoryEqualityComparer : IEqualityComparer<MDirectory>
     {
         public bool Equals(MDirectory? x, MDirectory? y) => x is not null && y is not null && x.Path == y.Path;
-        public int GetHashCode(MDirectory obj) => obj.GetHashCode();
+        public int GetHashCode(MDirectory obj) => obj.Path.GetHashCode();
     }
 
 }
@@ -152,7 +152,8 @@ public class TreeItem<T, TKey>
         var current = item.Parent;
         while (current is not null)
         {
-            current.Items.Remove(item.Key);
+            foreach (var key in item.Items.Keys)
+                current.Items.Remove(key);
             current.OnChildrenChange();
             current = current.Parent;
         }
