@@ -16,7 +16,7 @@ namespace TelbeZo.Core
                 Values = values;
             }
 
-            // Values can be duplicated..
+            // Filled by the first pass that reaches the end, so a partial pass adds nothing to it.
             private readonly List<T> Cache = new List<T>();
             private bool Cached;
 
@@ -35,12 +35,17 @@ namespace TelbeZo.Core
 
                 IEnumerator<T> Un()
                 {
+                    var values = new List<T>();
                     foreach (var item in Values)
                     {
-                        Cache.Add(item);
+                        values.Add(item);
                         yield return item;
                     }
-                    Cached = true;
+                    lock (Cache)
+                    {
+                        if (!Cached) Cache.AddRange(values);
+                        Cached = true;
+                    }
                 }
             }
 
