@@ -1,36 +1,31 @@
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace TelbeZo.Core;
 
 public abstract class WeakEventManagerBase<T> : IReadOnlyWeakEventManagerDelegate<T> where T : Delegate
 {
-    private readonly Dictionary<WeakReference<object>, T> Dictionary = new();
+    // The table holds an owner's callbacks only while the owner lives, even when they refer to it.
+    private readonly ConditionalWeakTable<object, List<T>> Dictionary = new();
 
     protected IEnumerable<T> GetCallbacks()
     {
-        foreach (var key in Dictionary.Keys.ToArray())
+        foreach (var (_, callbacks) in Dictionary.ToArray())
         {
-            if (key.TryGetTarget(out _) is false)
-            {
-                Dictionary.Remove(key);
-        
-                continue;
-            }
-        
-            yield return Dictionary[key];
+            foreach (var callback in callbacks.ToArray())
+                yield return callback;
         }
     }
 
     public void Subscribe(object obj, T action)
     {
-        Dictionary.Add(new WeakReference<object>(obj), action);
+        Dictionary.GetOrCreateValue(obj).Add(action);
     }
 
     public void Unsubscribe(object obj, T action)
     {
-        var (key, value) = Dictionary.FirstOrDefault(x => x.Value == action);
-        if (key is not null && value is not null)
-            Dictionary.Remove(key);
+        if (Dictionary.TryGetValue(obj, out var callbacks))
+            callbacks.Remove(action);
     }
 }
 public class WeakEventManager : WeakEventManagerBase<Action>, IReadOnlyWeakEventManager
