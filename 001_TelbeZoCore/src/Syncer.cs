@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
@@ -24,7 +25,7 @@ namespace TelbeZo.Core
         public readonly IStorage Storage;
         public readonly Mapping Mapping;
 
-        private readonly Dictionary<string, LocalFileInfo> Info;
+        private readonly ConcurrentDictionary<string, LocalFileInfo> Info;
         public IReadOnlyDictionary<string, LocalFileInfo> FilesInfo => Info;
 
         public event Action OnLoginError = delegate { };
@@ -38,7 +39,7 @@ namespace TelbeZo.Core
             UserId = userid;
             Storage = storage;
             Mapping = mapping;
-            Info = modifs;
+            Info = new(modifs);
 
             Api.OnLoginError += () => OnLoginError();
             mapping.OnUpdate += () => storage.SaveMapping(mapping, default);
@@ -100,9 +101,14 @@ namespace TelbeZo.Core
                 await throttler.WaitAsync().ConfigureAwait(false);
                 added.Add(Task.Run(async () =>
                 {
-                    var res = await task.ConfigureAwait(false);
-                    throttler.Release();
-                    return res;
+                    try
+                    {
+                        return await task.ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        throttler.Release();
+                    }
                 }));
             }
 
@@ -194,7 +200,8 @@ namespace TelbeZo.Core
         {
             try
             {
-                token = CancellationTokenSource.CreateLinkedTokenSource(token, sfile.CancellationTokenSource.Token).Token;
+                using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, sfile.CancellationTokenSource.Token);
+                token = linked.Token;
 
                 var file = sfile.File;
                 if (token.IsCancellationRequested || !Mapping.GetClosestDir(sfile.FileName).SyncEnabled)
@@ -253,6 +260,7 @@ namespace TelbeZo.Core
                             return;
                         }
                         sfile.DownloadSize.Value = data.Result.Value.Item2;
+                        using var stream = data.Result.Value.Item1;
 
                         Directory.CreateDirectory(Path.GetDirectoryName(localPath));
                         using (var writer = File.OpenWrite(localPath))
@@ -334,7 +342,7 @@ namespace TelbeZo.Core
                     continue;
                 }
 
-                var source = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                using var source = new CancellationTokenSource(TimeSpan.FromSeconds(60));
                 var r = await from.ReadAsync(buffer, 0, buffer.Length, source.Token).ConfigureAwait(false);
                 if (r == 0) break;
 
