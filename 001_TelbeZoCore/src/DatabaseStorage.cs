@@ -60,7 +60,7 @@ public class DatabaseStorage : IStorage, IDisposable
   public async Task<LocalFileInfo[]> LoadInfo(CancellationToken token)
   {
     await ReconnectIfNeeded(token).ConfigureAwait(false);
-    DbDataReader reader = await ExecuteQuery("select * from Files", token).ConfigureAwait(false);
+    await using DbDataReader reader = await ExecuteQuery("select * from Files", token).ConfigureAwait(false);
 
     List<LocalFileInfo> output = [];
 
@@ -89,7 +89,7 @@ public class DatabaseStorage : IStorage, IDisposable
   public async Task<Mapping> LoadMappings(CancellationToken token)
   {
     await ReconnectIfNeeded(token).ConfigureAwait(false);
-    DbDataReader reader = await ExecuteQuery("select * from Mapping", token).ConfigureAwait(false);
+    await using DbDataReader reader = await ExecuteQuery("select * from Mapping", token).ConfigureAwait(false);
 
     Mapping mapping = [];
 
@@ -126,7 +126,7 @@ public class DatabaseStorage : IStorage, IDisposable
   {
     // Clearing the table first means entries missing from the given mapping are gone afterwards,
     // and each saved entry meets no existing row.
-    _ = await ExecuteQuery("delete from Mapping", token).ConfigureAwait(false);
+    _ = await ExecuteNonQuery("delete from Mapping", token).ConfigureAwait(false);
 
     foreach (KeyValuePair<string, DirInfo> i in mapping)
       await UpdateOrInsert(MappingTable, MappingRemotec, i.Key, token, (MappingLocalc, i.Value.LocalPath), (MappingSyncc, i.Value.SyncEnabled)).ConfigureAwait(false);
@@ -157,14 +157,14 @@ public class DatabaseStorage : IStorage, IDisposable
     if (count != 0)
     {
       // It's an update
-      _ = await ExecuteQuery($"update {table} set " + string.Join(',', values.Select(x => x.Item1 + "=@" + x.Item1)) + $" where {column}=@column", values.Select(x => new SQLiteParameter(x.Item1, x.Item2)).Append(new SQLiteParameter("column", value)), token).ConfigureAwait(false);
+      _ = await ExecuteNonQuery($"update {table} set " + string.Join(',', values.Select(x => x.Item1 + "=@" + x.Item1)) + $" where {column}=@column", values.Select(x => new SQLiteParameter(x.Item1, x.Item2)).Append(new SQLiteParameter("column", value)), token).ConfigureAwait(false);
     }
     else
     {
       // It's an insert
       values = values.Append((column, value)).ToArray();
       // Combine columns and values
-      _ = await ExecuteQuery($"insert into {table} (" + string.Join(',', values.Select(x => x.Item1)) + ") values (" + string.Join(',', values.Select(x => "@" + x.Item1)) + ")", values.Select(x => new SQLiteParameter(x.Item1, x.Item2)), token).ConfigureAwait(false);
+      _ = await ExecuteNonQuery($"insert into {table} (" + string.Join(',', values.Select(x => x.Item1)) + ") values (" + string.Join(',', values.Select(x => "@" + x.Item1)) + ")", values.Select(x => new SQLiteParameter(x.Item1, x.Item2)), token).ConfigureAwait(false);
     }
   }
 
