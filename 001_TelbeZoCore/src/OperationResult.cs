@@ -194,7 +194,7 @@ public class HttpOperationError : OperationError
     public readonly HttpStatusCode StatusCode;
     public readonly string? ErrorMessage;
 
-    public override string Message => $"HTTP {StatusCode}; Message: '{ErrorMessage}'; Status code: {StatusCode}";
+    public override string Message => $"HTTP {ErrorCode}; Message: '{ErrorMessage}'; Status code: {StatusCode}";
 
     public HttpOperationError(int err, HttpStatusCode status, string? message = null)
     {

@@ -82,10 +82,11 @@ namespace TelbeZo.Core {
             // that belongs to that path has its own token cancelled. Nothing happens between
             // passes, when State is null, or when info is null.
             Mapping.UpdateEntryWeakEvent.Subscribe(this, (path, info) => {
-                if (State is null) return;
+                var state = State;
+                if (state is null) return;
                 if (info is null) return;
                 if (info.Value.SyncEnabled) return;
-                foreach (var f in State.Files) {
+                foreach (var f in state.Files) {
                     if (f.File.Directory == path) f.CancellationTokenSource.Cancel();
                 }
             });
@@ -242,9 +243,10 @@ namespace TelbeZo.Core {
         }
 
         public void StopSync() {
-            if (SyncTokenSource is null) return;
+            var source = SyncTokenSource;
+            if (source is null) return;
 
-            SyncTokenSource.Cancel();
+            source.Cancel();
         }
 
         public Task<OperationResult<MDirectory[]>> GetDirectories(CancellationToken token, bool archive = false) =>
