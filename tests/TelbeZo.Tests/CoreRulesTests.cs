@@ -1,8 +1,10 @@
 /*
  * The rules that the sync jobs rest on, through the core's own classes: mapping resolution and
- * events, settings persisted to config.cfg, localized texts, the message helpers.
+ * events, settings persisted to config.cfg, localized texts, the message helpers, the folder tree,
+ * weak events and the cached sequence.
  */
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using TelbeZo.Core;
 using TelbeZo.Core.Configuration;
@@ -146,5 +148,57 @@ public class CoreRulesTests
         Assert.Null(Helpers.ParseJson<Request>(lines[1])!.Value.Item2);
         Assert.Null(Helpers.ParseJson<Request>("{\"req\":\"Other\"}"));
         Assert.Null(Helpers.ParseJson<Request>("not json"));
+    }
+
+    [Fact]
+    public void FolderTreeKeepsEachPathOnceAndForgetsARemovedBranch()
+    {
+        MDirectory Dir(string path) => new(path, 0, 0, default, 0, "");
+        var build = Task.Run(() => TreeItem.FromDirectories([Dir("/"), Dir("/"), Dir("/a"), Dir("/a/b")]));
+        Assert.True(build.Wait(5000), "two folders of one path do not end the tree");
+        var tree = build.Result;
+        Assert.Equal(["/", "/a", "/a/b"], tree.RecurseValuesOrdered.Select(x => x.Key));
+
+        tree.Remove("/a");
+        Assert.Equal(["/"], tree.RecurseValues.Select(x => x.Key));
+        Assert.False(tree.TryGetChild("/a/b", out _));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference SubscribeOwner(WeakEventManager manager, List<object> calls)
+    {
+        var owner = new object();
+        manager.Subscribe(owner, () => calls.Add(owner));
+        manager.Subscribe(owner, () => calls.Add(owner));
+        return new WeakReference(owner);
+    }
+
+    [Fact]
+    public void WeakEventLetsAnOwnerThatItsCallbackHoldsGo()
+    {
+        var manager = new WeakEventManager();
+        var calls = new List<object>();
+        var owner = SubscribeOwner(manager, calls);
+        manager.Invoke();
+        Assert.Equal(2, calls.Count);
+
+        calls.Clear();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.False(owner.IsAlive);
+        manager.Invoke();
+        Assert.Empty(calls);
+    }
+
+    [Fact]
+    public void CachedSequenceGivesEachItemOnceAfterAPartialPass()
+    {
+        var reads = 0;
+        var cached = Enumerable.Range(1, 3).Select(x => { reads++; return x; }).Cached();
+        Assert.Equal(1, cached.First());
+        Assert.Equal([1, 2, 3], cached);
+        Assert.Equal([1, 2, 3], cached);
+        Assert.Equal(4, reads);
     }
 }

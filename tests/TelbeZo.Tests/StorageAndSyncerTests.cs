@@ -101,4 +101,12 @@ public class StorageAndSyncerTests
         CommandHelper.Commands.GetByCommandString("resume")!.TryExecute("resume", service);
         Assert.False(service.IsPaused.Value);
     }
+
+    [Fact]
+    public async Task ThrottledTasksGoOnAfterOneFails()
+    {
+        var all = Syncer.WhenAll(1, new[] { Task.FromException<int>(new IOException("lost")), Task.FromResult(2) });
+        Assert.Same(all, await Task.WhenAny(all, Task.Delay(5000)));
+        Assert.Equal("lost", (await Assert.ThrowsAsync<IOException>(() => all)).Message);
+    }
 }
