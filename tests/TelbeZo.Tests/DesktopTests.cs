@@ -2,6 +2,7 @@
  * The desktop program's jobs through its real windows, headless, against the stand-in server.
  */
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -255,5 +256,29 @@ public class DesktopTests
         menu.SwitchAccount.RaiseClick();
         Assert.True(closed);
         Assert.False(service.IsServiceWorking);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static async Task<WeakReference> SwitchAccount()
+    {
+        var (window, _) = await OpenMainWindow("frank");
+        Find<CustomMenuTitleBar>(window).Single().Menu.SwitchAccount.RaiseClick();
+        Dispatcher.UIThread.RunJobs();
+        return new WeakReference(window);
+    }
+
+    [AvaloniaFact]
+    public async Task SwitchedAccountsWindowGoesWithItsTrayIcon()
+    {
+        // The tray icon's handler on the global UseTray setting held the closed window and its icon.
+        var window = await SwitchAccount();
+        for (var i = 0; i < 5 && window.IsAlive; i++)
+        {
+            await Task.Delay(100);
+            Dispatcher.UIThread.RunJobs();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+        Assert.False(window.IsAlive);
     }
 }

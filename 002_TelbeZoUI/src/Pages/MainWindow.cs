@@ -196,7 +196,7 @@ public class MainWindow : Window
             }
             var key = res.Result;
             Process.Start(new ProcessStartInfo($"https://accounts.uploadportal.example/links/autologinbykey?key={key}&redirect=/support") { UseShellExecute = true });
-        });
+        }).ContinueWith(t => Logger.LogErr(t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     protected override void OnMeasureInvalidated()
@@ -251,7 +251,14 @@ public class MainWindow : Window
             }),
         }.ToImmutableArray();
 
-        SettingsStore.Settings.BUseTray.SubscribeChanged((_, newv) => icon.IsVisible = newv, true);
+        Action<bool, bool> showIcon = (_, newv) => icon.IsVisible = newv;
+        SettingsStore.Settings.BUseTray.SubscribeChanged(showIcon, true);
+        // A window that really closes takes its icon with it; the next window has its own.
+        Closed += delegate
+        {
+            SettingsStore.Settings.BUseTray.Changed -= showIcon;
+            icon.Dispose();
+        };
         Closing += (_, e) =>
         {
             if (SettingsStore.Settings.UseTray && !DoForceClose) { e.Cancel = true; Hide(); }
