@@ -177,6 +177,16 @@ namespace TelbeZo.UI.Pages
             }
 
             public void Revert() => Value.Value = StartValue;
+
+            /// <summary>
+            /// Subscribes like SubscribeChanged, and unsubscribes when the control leaves its closed
+            /// window, since the settings' bindables outlive every settings window.
+            /// </summary>
+            protected void SubscribeWhileShown<TValue>(Bindable<TValue> bindable, Action<TValue, TValue> action)
+            {
+                bindable.SubscribeChanged(action, true);
+                DetachedFromVisualTree += (_, _) => bindable.Changed -= action;
+            }
         }
 
         private class SwitchSetting : Setting<bool>
@@ -196,11 +206,11 @@ namespace TelbeZo.UI.Pages
                 };
 
                 control.OnToggle += Value.SetValue;
-                Value.SubscribeChanged((oldv, newv) =>
+                SubscribeWhileShown(Value, (oldv, newv) =>
                 {
                     if (newv != control.IsToggled)
                         control.IsToggled = newv;
-                }, true);
+                });
 
                 Content = control;
             }
@@ -244,14 +254,14 @@ namespace TelbeZo.UI.Pages
                     Value.SetValue(Translations[control.SelectedIndex].Item1);
                 };
 
-                Value.SubscribeChanged((oldv, newv) =>
+                SubscribeWhileShown(Value, (oldv, newv) =>
                 {
                     control.SelectedIndex = Translations
                         .TakeWhile(x => !EqualityComparer<T>.Default.Equals(x.Item1, newv))
                         .Count();
-                }, true);
+                });
 
-                SettingsStore.Settings.BLanguage.SubscribeChanged((oldv, newv) =>
+                SubscribeWhileShown(SettingsStore.Settings.BLanguage, (oldv, newv) =>
                 {
                     foreach (var (item, (_, locale)) in control.Items.OfType<ComboBoxItem>().Zip(Translations))
                     {
@@ -261,7 +271,7 @@ namespace TelbeZo.UI.Pages
                     var selected = control.SelectedIndex;
                     control.SelectedIndex = -1;
                     control.SelectedIndex = selected;
-                }, true);
+                });
 
                 control.TemplateApplied += (_, _) =>
                 {
@@ -346,7 +356,7 @@ namespace TelbeZo.UI.Pages
             {
                 var control = base.CreateTextBox();
 
-                Value.SubscribeChanged((oldv, newv) => control.Text = newv, true);
+                SubscribeWhileShown(Value, (oldv, newv) => control.Text = newv);
                 control.GetObservable(TextBox.TextProperty).Subscribe(Value.SetValue);
 
                 return control;
@@ -362,7 +372,7 @@ namespace TelbeZo.UI.Pages
             {
                 var control = base.CreateTextBox();
 
-                Value.SubscribeChanged((oldv, newv) => control.Text = newv.ToString(), true);
+                SubscribeWhileShown(Value, (oldv, newv) => control.Text = newv.ToString());
                 control.GetObservable(TextBox.TextProperty).Subscribe(t =>
                 {
                     Dispatcher.UIThread.Post(() =>
