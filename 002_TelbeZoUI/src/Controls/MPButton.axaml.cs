@@ -25,7 +25,8 @@ public class MPButton : ClickableControl {
     /// after Border.Background has been swapped.
     /// </summary>
     public IBrush Background { get { return _Background; } set { 
-        Border.Background = _Background = value;
+        _Background = value;
+        Border.Background = IsEnabled ? value : HoverBackground;
     } }
     /// <summary>
     /// A plain field read only when an event fires, so changing it does not repaint a border that

@@ -41,7 +41,8 @@ public class SvgImage : Decorator
             {
                 // A null resolver keeps the loader from fetching external DTDs or entities.
                 var xml = new System.Xml.XmlDocument { XmlResolver = null };
-                xml.Load(Resource.LoadStream(value));
+                using var stream = Resource.LoadStream(value);
+                xml.Load(stream);
                 CachedSources[value] = iters = xml["svg"].ChildNodes.OfType<System.Xml.XmlElement>().Select(x => (Geometry.Parse(x.GetAttribute("d")), GetBrush(x.GetAttribute("fill")), GetBrush(x.GetAttribute("stroke")))).ToArray();
             }
             Panel Panel = new();
