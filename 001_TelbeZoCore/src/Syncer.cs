@@ -269,7 +269,6 @@ namespace TelbeZo.Core
                             writer.Seek(offset, SeekOrigin.Begin);
                             err = await CopyToAsync(data.Result.Value.Item1, writer, state, sfile, token).ConfigureAwait(false);
                         }
-                        data.Result.Value.Item1.Close();
 
                         break;
                     }
