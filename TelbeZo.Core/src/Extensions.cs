@@ -30,10 +30,10 @@ namespace TelbeZo.Core
                     if (Cached)
                         return Cache.GetEnumerator();
                     else
-                        return Un();
+                        return EnumerateAndCache();
                 }
 
-                IEnumerator<T> Un()
+                IEnumerator<T> EnumerateAndCache()
                 {
                     var values = new List<T>();
                     foreach (var item in Values)

@@ -92,7 +92,7 @@ namespace TelbeZo.Core {
             });
         }
 
-        Thread CreateSyncThread(bool backgorund, CancellationToken taskToken) => new(() => {
+        Thread CreateSyncThread(bool background, CancellationToken taskToken) => new(() => {
             var waitTime = CheckInterval;
 
             // These lambdas capture waitTime, so events raised inside SyncAsync change the delay
@@ -135,7 +135,7 @@ namespace TelbeZo.Core {
                     catch (OperationCanceledException) { return; }
                 }
             }
-        }) { IsBackground = backgorund };
+        }) { IsBackground = background };
 
         /// <summary>
         /// The pass is skipped when paused, already syncing, without a root, or with no enabled

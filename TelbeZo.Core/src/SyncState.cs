@@ -66,6 +66,6 @@ public class SyncState
         var time  = DateTime.Now   - LastCheckedTime;
         LastCheckedSize = Progress.Value;
         LastCheckedTime = DateTime.Now;
-        return ((long)(((double) speed) / time.TotalSeconds));
+        return (long)(speed / time.TotalSeconds);
     }
 }

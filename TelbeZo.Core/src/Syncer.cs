@@ -127,7 +127,7 @@ namespace TelbeZo.Core
             dirs = dirs.Where(x => Mapping.GetClosestDir(x.Path).SyncEnabled).ToArray();
 
             var results = await Task.Run(() => dirs.Select(x => GetDirectoryContent(x.Path, token).Result)).ConfigureAwait(false);
-            var firstError = ((IEnumerable<OperationResult<MFileBase[]>>)results).Cast<OperationResult<MFileBase[]>?>().FirstOrDefault(x => !x.Value.Success);
+            var firstError = results.Cast<OperationResult<MFileBase[]>?>().FirstOrDefault(x => !x.Value.Success);
             if (firstError.HasValue) return firstError.Value.Error;
 
             var filesResult = await GetFiles(results.SelectMany(x => x.Result).Where(x => x.State == MFileState.Received).Select(x => x.Id).ToArray(), token).ConfigureAwait(false);
