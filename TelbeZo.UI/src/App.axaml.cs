@@ -60,7 +60,7 @@ public class App : Application
                     if (quit)
                         return;
 
-                    desktop_OnClick();
+                    ContinueStartup();
                 }
             };
             messageBox.AddButton(Core.Localized.General.Quit, true);
@@ -72,13 +72,13 @@ public class App : Application
             return;
         }
 
-        desktop_OnClick();
+        ContinueStartup();
 
         base.OnFrameworkInitializationCompleted();
 
         // Both paths share this step; when it is reached from the message box, the login window
         // replaces the box as MainWindow.
-        void desktop_OnClick()
+        void ContinueStartup()
         {
             Name = AppName;
             var lang = SettingsStore.Settings.Language;

@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using TelbeZo.Core;
 using System;
-using ThreadPriority = Avalonia.Threading.DispatcherPriority;
 
 namespace TelbeZo.UI.Controls;
 
@@ -33,15 +32,15 @@ public class InternetErrorNotification : UserControl
         };
         // Posted to the UI thread so the change to 1 happens after the constructor returns, which
         // gives the opacity transition above a change from 0 to animate.
-        Dispatcher.UIThread.Post(() => Opacity = 1, ThreadPriority.Normal);
+        Dispatcher.UIThread.Post(() => Opacity = 1, DispatcherPriority.Normal);
 
-        Border Border = new ()
+        Border border = new ()
         {
             Background = Colors.DarkDarkGray,
             CornerRadius = new CornerRadius(4),
         };
 
-        TextBlock TextBlock = new ()
+        TextBlock textBlock = new ()
         {
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = Colors.WhiteText,
@@ -50,11 +49,11 @@ public class InternetErrorNotification : UserControl
             Margin = new Thickness(0, 0, 30, 0),
         };
 
-        LocaleBind.Bind(TextBlock, TextBlock.TextProperty, Localized.General.NoInternet);
+        LocaleBind.Bind(textBlock, TextBlock.TextProperty, Localized.General.NoInternet);
 
         // Border is listed first so it is drawn beneath the circle and text. Neither it nor the
         // LoadCircle is given a column, so both sit in column 0.
-        Grid Grid = new Grid
+        Grid grid = new Grid
         {
             ColumnDefinitions = new()
             {
@@ -63,7 +62,7 @@ public class InternetErrorNotification : UserControl
             },
             Children =
             {
-                Border,
+                border,
                 new LoadCircle(
                     Colors.From(0x66, 0xFF),
                     Colors.From(0x72, 0xA8, 0x47, 0xFF)
@@ -71,15 +70,15 @@ public class InternetErrorNotification : UserControl
                 {
                     Margin = new Thickness(30, 0, 15, 0),
                 },
-                TextBlock,
+                textBlock,
             },
         };
 
-        Grid.SetColumn(TextBlock, 1);
+        Grid.SetColumn(textBlock, 1);
 
-        Grid.SetColumnSpan(Border, 2);
+        Grid.SetColumnSpan(border, 2);
 
-        Content = Grid;
+        Content = grid;
     }
 
 }

@@ -29,25 +29,25 @@ public class SvgImage : Decorator
         {
             _Stretch = value;
             if (Child is Panel panel)
-                foreach (Path iter in panel.Children.OfType<Path>())
-                    iter.Stretch = value;
+                foreach (Path path in panel.Children.OfType<Path>())
+                    path.Stretch = value;
         }
     }
     public string Source
     {
         set
         {
-            if (!CachedSources.TryGetValue(value, out var iters))
+            if (!CachedSources.TryGetValue(value, out var shapes))
             {
                 // A null resolver keeps the loader from fetching external DTDs or entities.
                 var xml = new System.Xml.XmlDocument { XmlResolver = null };
                 using var stream = Resource.LoadStream(value);
                 xml.Load(stream);
-                CachedSources[value] = iters = xml["svg"].ChildNodes.OfType<System.Xml.XmlElement>().Select(x => (Geometry.Parse(x.GetAttribute("d")), GetBrush(x.GetAttribute("fill")), GetBrush(x.GetAttribute("stroke")))).ToArray();
+                CachedSources[value] = shapes = xml["svg"].ChildNodes.OfType<System.Xml.XmlElement>().Select(x => (Geometry.Parse(x.GetAttribute("d")), GetBrush(x.GetAttribute("fill")), GetBrush(x.GetAttribute("stroke")))).ToArray();
             }
-            Panel Panel = new();
-            Panel.Children.AddRange(iters.Select(x => new Path() { Stretch = Stretch, Data = x.Item1, Fill = x.Item2, Stroke = x.Item3, StrokeThickness = 1 }));
-            Child = Panel;
+            Panel panel = new();
+            panel.Children.AddRange(shapes.Select(x => new Path() { Stretch = Stretch, Data = x.Item1, Fill = x.Item2, Stroke = x.Item3, StrokeThickness = 1 }));
+            Child = panel;
         }
     }
     /// <summary>

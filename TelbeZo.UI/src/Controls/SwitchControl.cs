@@ -1,5 +1,5 @@
 /*
- * A clickable on/off switch drawn with SvgImage. UpdateLayout picks the on or off icon and paints
+ * A clickable on/off switch drawn with SvgImage. UpdateIcon picks the on or off icon and paints
  * every path with one of four brushes chosen by IsToggled and IsEnabled. Toggle, enabled, size and
  * colour changes all redraw it, and Unenablable makes hovering show it as enabled.
  */
@@ -16,7 +16,7 @@ public class SwitchControl : ClickableControl
     /// Raised for every change of IsToggled, including changes made from code. OnUserToggle is
     /// raised only after a click, and after this event.
     /// </summary>
-    public new event Action<bool> OnToggle = (bool _) => { };
+    public event Action<bool> OnToggle = (bool _) => { };
     private bool _IsToggled;
     public bool Unenablable = false;
     private readonly SvgImage Icon;
@@ -29,7 +29,7 @@ public class SwitchControl : ClickableControl
                 return;
             _IsToggled = value;
             OnToggle(value);
-            UpdateLayout();
+            UpdateIcon();
         }
     }
     public readonly Bindable<bool> BIsEnabled = new(true);
@@ -43,27 +43,27 @@ public class SwitchControl : ClickableControl
 
     private SolidColorBrush _MainDisabledColor;
     private SolidColorBrush _SecondaryDisabledColor;
-    public new event Action<bool> OnUserToggle = (bool _) => { };
-    public SolidColorBrush MainColor { get => _MainColor; set { _MainColor = value; UpdateLayout(); } }
-    public SolidColorBrush SecondaryColor { get => _SecondaryColor; set { _SecondaryColor = value; UpdateLayout(); } }
-    public SolidColorBrush MainDisabledColor { get => _MainDisabledColor; set { _MainDisabledColor = value; UpdateLayout(); } }
-    public SolidColorBrush SecondaryDisabledColor { get => _SecondaryDisabledColor; set { _SecondaryDisabledColor = value; UpdateLayout(); } }
+    public event Action<bool> OnUserToggle = (bool _) => { };
+    public SolidColorBrush MainColor { get => _MainColor; set { _MainColor = value; UpdateIcon(); } }
+    public SolidColorBrush SecondaryColor { get => _SecondaryColor; set { _SecondaryColor = value; UpdateIcon(); } }
+    public SolidColorBrush MainDisabledColor { get => _MainDisabledColor; set { _MainDisabledColor = value; UpdateIcon(); } }
+    public SolidColorBrush SecondaryDisabledColor { get => _SecondaryDisabledColor; set { _SecondaryDisabledColor = value; UpdateIcon(); } }
     public SwitchControl()
     {
         Width = 40;
         Height = 18;
-        // Icon must exist before the first UpdateLayout, which reads its paths.
+        // Icon must exist before the first UpdateIcon, which reads its paths.
         Content = Icon = new SvgImage(){ Stretch = Stretch.Uniform};
-        UpdateLayout();
+        UpdateIcon();
         OnClick += () =>
         {
             IsToggled = !IsToggled;
             OnUserToggle(IsToggled);
         };
 
-        BIsEnabled.Changed += (_, _) => UpdateLayout();
-        this.GetObservable(WidthProperty).Subscribe(_ => UpdateLayout());
-        this.GetObservable(HeightProperty).Subscribe(_ => UpdateLayout());
+        BIsEnabled.Changed += (_, _) => UpdateIcon();
+        this.GetObservable(WidthProperty).Subscribe(_ => UpdateIcon());
+        this.GetObservable(HeightProperty).Subscribe(_ => UpdateIcon());
         MainColor = Colors.Accent;
         SecondaryColor = Colors.GrayButton;
 
@@ -82,7 +82,7 @@ public class SwitchControl : ClickableControl
         PointerExited += (_, _) => { if (Unenablable) { IsEnabled = prevenabled; } };
     }
 
-    private void UpdateLayout()
+    private void UpdateIcon()
     {
         Icon.Source = IsToggled ? "img.toggle-on.svg" : "img.toggle-off.svg";
         var color = IsEnabled ? (IsToggled ? MainColor : SecondaryColor) : (IsToggled ? MainDisabledColor : SecondaryDisabledColor);

@@ -46,7 +46,7 @@ public class AboutWindow : Window
             Text = App.AppName
         };
 
-        var okBtn = new MPButton
+        var closeButton = new MPButton
         {
             Width = 100,
             FontSize = 14,
@@ -57,7 +57,7 @@ public class AboutWindow : Window
         };
 
         // Close is used directly as the click handler.
-        okBtn.OnClick += Close;
+        closeButton.OnClick += Close;
 
         var grid = new Grid
         {
@@ -71,12 +71,12 @@ public class AboutWindow : Window
             {
                 image,
                 versionText,
-                okBtn,
+                closeButton,
             },
         };
 
         Grid.SetRow(versionText, 1);
-        Grid.SetRow(okBtn, 2);
+        Grid.SetRow(closeButton, 2);
 
         Content = grid;
     }

@@ -51,26 +51,26 @@ public class MainWindow : Window
 
         InitializeTrayIcon();
 
-        var window_menu = new Controls.CustomMenuTitleBar();
-        NativeMenu.SetMenu(this, window_menu.Menu.NativeMenu);
-        window_menu.Menu.Settings.Click += async () => await ShowDialogWindow(new SettingsWindow());
-        window_menu.Menu.About.Click += async () => await ShowDialogWindow(new AboutWindow());
-        window_menu.Menu.SwitchAccount.Click += () =>
+        var titleBar = new CustomMenuTitleBar();
+        NativeMenu.SetMenu(this, titleBar.Menu.NativeMenu);
+        titleBar.Menu.Settings.Click += async () => await ShowDialogWindow(new SettingsWindow());
+        titleBar.Menu.About.Click += async () => await ShowDialogWindow(new AboutWindow());
+        titleBar.Menu.SwitchAccount.Click += () =>
         {
             new LoginWindow(false).Show();
             ForceClose();
         };
-        window_menu.Menu.Prices.Click += () => Process.Start(new ProcessStartInfo("https://www.vendorapp.example/") { UseShellExecute = true });
-        window_menu.Menu.FAQ.Click += () => Process.Start(new ProcessStartInfo(LocalizedString.Locale == "ru-RU" ? "https://wiki.vendorapp.example/index.php/User_guide" : "https://wiki.vendorapp.example/index.php/User_guide/en") { UseShellExecute = true });
-        window_menu.Menu.Support.Click += OpenSupport;
-        window_menu.Menu.TelegramChat.Click += () => Process.Start(new ProcessStartInfo(LocalizedString.Locale == "ru-RU" ? "https://t.me/VendorAppBeta" : "https://t.me/VendorAppBetaEn") { UseShellExecute = true });
+        titleBar.Menu.Prices.Click += () => Process.Start(new ProcessStartInfo("https://www.vendorapp.example/") { UseShellExecute = true });
+        titleBar.Menu.FAQ.Click += () => Process.Start(new ProcessStartInfo(LocalizedString.Locale == "ru-RU" ? "https://wiki.vendorapp.example/index.php/User_guide" : "https://wiki.vendorapp.example/index.php/User_guide/en") { UseShellExecute = true });
+        titleBar.Menu.Support.Click += OpenSupport;
+        titleBar.Menu.TelegramChat.Click += () => Process.Start(new ProcessStartInfo(LocalizedString.Locale == "ru-RU" ? "https://t.me/VendorAppBeta" : "https://t.me/VendorAppBetaEn") { UseShellExecute = true });
 
         NotificationContainer = new Decorator
         {
             [Grid.ColumnProperty] = 1,
             [Grid.RowProperty] = 1,
         };
-        Grid directory_grid = new()
+        Grid notificationGrid = new()
         {
             ColumnDefinitions =
                 {
@@ -90,10 +90,10 @@ public class MainWindow : Window
                 },
         };
 
-        var list = new Controls.DirectoryList(service) { [Grid.RowProperty] = 1 };
+        var list = new DirectoryList(service) { [Grid.RowProperty] = 1 };
         list.SetDirectories(dirs);
 
-        Grid runtime_grid = new()
+        Grid contentGrid = new()
         {
             RowDefinitions =
               {
@@ -102,7 +102,7 @@ public class MainWindow : Window
               },
             Children =
               {
-                  window_menu,
+                  titleBar,
                   list,
               }
         };
@@ -130,7 +130,7 @@ public class MainWindow : Window
             Grid.Children.Add(new SizeSide(2, 2, StandardCursorType.BottomRightCorner, WindowEdge.SouthEast, PlatformImpl));
         }
 
-        Grid b_grid = new()
+        Grid borderGrid = new()
         {
             RowDefinitions = RowDefinitions.Parse("1 * 1"),
             ColumnDefinitions = ColumnDefinitions.Parse("1 * 1"),
@@ -142,22 +142,22 @@ public class MainWindow : Window
             }
         };
 
-        Grid.Children.Add(runtime_grid);
-        Grid.Children.Add(directory_grid);
-        runtime_grid.SetValue(Grid.ColumnSpanProperty, 3);
-        runtime_grid.SetValue(Grid.RowSpanProperty, 3);
-        directory_grid.SetValue(Grid.ColumnSpanProperty, 3);
-        directory_grid.SetValue(Grid.RowSpanProperty, 3);
-        Panel all_grid = new()
+        Grid.Children.Add(contentGrid);
+        Grid.Children.Add(notificationGrid);
+        contentGrid.SetValue(Grid.ColumnSpanProperty, 3);
+        contentGrid.SetValue(Grid.RowSpanProperty, 3);
+        notificationGrid.SetValue(Grid.ColumnSpanProperty, 3);
+        notificationGrid.SetValue(Grid.RowSpanProperty, 3);
+        Panel layers = new()
         {
             Children =
             {
                 Grid,
-                b_grid,
+                borderGrid,
             },
         };
 
-        Content = all_grid;
+        Content = layers;
         Dispatcher.UIThread.Post(() => Task.Delay(100).ContinueWith(_ => service.Start(true)), DispatcherPriority.Normal);
     }
 
