@@ -65,7 +65,7 @@ public class InternetErrorNotification : UserControl
                 border,
                 new LoadCircle(
                     Colors.From(0x66, 0xFF),
-                    Colors.From(0x72, 0xA8, 0x47, 0xFF)
+                    Colors.Accent
                 )
                 {
                     Margin = new Thickness(30, 0, 15, 0),
