@@ -267,7 +267,7 @@ namespace TelbeZo.Core
                         {
                             writer.SetLength(offset);
                             writer.Seek(offset, SeekOrigin.Begin);
-                            err = await CopyToAsync(data.Result.Value.Item1, writer, state, sfile, token).ConfigureAwait(false);
+                            err = await CopyToAsync(stream, writer, state, sfile, token).ConfigureAwait(false);
                         }
 
                         break;
