@@ -105,10 +105,7 @@ namespace TelbeZo.Core {
             // 300 becomes 2100.
             OnEndSync += (s) => {
                 if (s.Success) waitTime = CheckInterval;
-                else if (s.Error is NetworkConnectionOperationError) waitTime = 5;
-                else if (s.Error is ExceptionOperationError e) {
-                    if (e.Exception is HttpRequestException && e.Exception.InnerException is SocketException) waitTime = 5;
-                }
+                else if (IsConnectionError(s.Error)) waitTime = 5;
 
                 if (s.Success) {
                     if (s.Result.Errors.Any(e => e?.Error is HttpOperationError { ErrorCode: HttpErrorCode.TooManyDownloads })) waitTime += 1800;
@@ -136,6 +133,13 @@ namespace TelbeZo.Core {
                 }
             }
         }) { IsBackground = background };
+
+        /// <summary>
+        /// A failure to reach the server: the Api's NetworkConnectionOperationError, or an
+        /// HttpRequestException wrapping a SocketException.
+        /// </summary>
+        public static bool IsConnectionError(OperationError error) =>
+            error is NetworkConnectionOperationError or ExceptionOperationError { Exception: HttpRequestException { InnerException: SocketException } };
 
         /// <summary>
         /// The pass is skipped when paused, already syncing, without a root, or with no enabled

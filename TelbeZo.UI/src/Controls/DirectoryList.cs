@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
@@ -180,7 +178,7 @@ public class DirectoryList : UserControl
 
         if (!result)
         {
-            if (result.Error is NetworkConnectionOperationError or ExceptionOperationError { Exception: HttpRequestException { InnerException: SocketException } })
+            if (SyncService.IsConnectionError(result.Error))
                 window?.ShowNotification(new InternetErrorNotification());
             Status.Text = Localized.Sync.StatusFailed.With(result.Error.Message);
             return;
